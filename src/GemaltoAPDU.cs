@@ -382,14 +382,14 @@ namespace HSSCardISO7816
 
                 if ((respBuffer[respBufLen - 2] != 0x90) || (respBuffer[respBufLen - 1] != 0x00))
                 {
-                    throw new SCardException(string.Format("SCardTransmit(2) failed to retreive the expected APDU success result. Returned: SW1 = 0x{0:X2} ", respBuffer[respBufLen - 2]) + string.Format(" SW2 = 0x{0:X2}", respBuffer[respBufLen - 1]) , retCode);
+                    throw new SCardException(string.Format("SCardTransmit(2) failed to retreive the expected APDU success result. Returned: SW1 = 0x{0:X2} ", respBuffer[respBufLen - 2]) + string.Format(" SW2 = 0x{0:X2}", respBuffer[respBufLen - 1]) , SCardFunctionReturnCodes.SCARD_F_INTERNAL_ERROR);
                 }
 
-                // respBufLen here still counts the two status bytes. So a reply of exactly 21
-                // bytes passes this check while holding only 19 data bytes ahead of SW1 and SW2.
-                if (respBufLen < 21)
+                // respBufLen here still counts the two status bytes, so 21 data bytes make a reply
+                // of at least 23 bytes.
+                if (respBufLen < 23)
                 {
-                    throw new SCardException("SCardTransmit(2) did not return the minimum number of expected bytes", retCode);
+                    throw new SCardException("SCardTransmit(2) did not return the minimum number of expected bytes", SCardFunctionReturnCodes.SCARD_F_INTERNAL_ERROR);
                 }
 
                 // The serial number is the 8 bytes at offsets 13 to 20 of the response. This is
