@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
-if ! dpkg -s pcscd vsmartcard-vpcd > /dev/null 2>&1; then
+if ! command -v pcscd > /dev/null || [ ! -e /usr/lib/pcsc/drivers/serial/libifdvpcd.so ]; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y pcscd vsmartcard-vpcd
 fi
