@@ -21,6 +21,12 @@ namespace Example
         /// </summary>
         private static int Main(string[] args)
         {
+            if (args.Length < 2)
+            {
+                Console.Error.WriteLine(Usage);
+                return 1;
+            }
+
             GemaltoAPDU gemalto = new();
             string command = args.ElementAtOrDefault(1);
             string arg1 = args.ElementAtOrDefault(2);

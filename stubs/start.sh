@@ -14,5 +14,5 @@ fi
 
 pcscd -f &
 pcscd_pid=$!
-trap 'kill $pcscd_pid' EXIT
+trap 'kill "$pcscd_pid" 2> /dev/null || true' EXIT
 dotnet run --project stubs/VirtualCard -- "$@"

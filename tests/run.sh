@@ -13,5 +13,5 @@ fi
 dotnet build
 pcscd -f &
 pcscd_pid=$!
-trap 'kill $pcscd_pid' EXIT
+trap 'kill "$pcscd_pid" 2> /dev/null || true' EXIT
 dotnet test --no-build

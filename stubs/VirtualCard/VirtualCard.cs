@@ -4,6 +4,7 @@
 
 using System;
 using System.Buffers.Binary;
+using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
@@ -86,7 +87,7 @@ namespace VirtualCardStandIn
                     }
                 }
             }
-            catch (Exception ex) when (ex is System.IO.IOException || ex is ObjectDisposedException)
+            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
             {
                 // vpcd closed the connection: the card is out of the reader
             }
