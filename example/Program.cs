@@ -28,7 +28,7 @@ namespace Example
             }
 
             GemaltoAPDU gemalto = new();
-            string command = args.ElementAtOrDefault(1);
+            string command = args[1];
             string arg1 = args.ElementAtOrDefault(2);
             string arg2 = args.ElementAtOrDefault(3);
             string serialNumber = null;
@@ -39,7 +39,7 @@ namespace Example
 
             if (retCode == SCardFunctionReturnCodes.SCARD_S_SUCCESS)
             {
-                retCode = WinSCard.SCardConnect(context, args.ElementAtOrDefault(0), SCardShareMode.SCARD_SHARE_SHARED, SCardProtocol.SCARD_PROTOCOL_T0 | SCardProtocol.SCARD_PROTOCOL_T1, out card, out uint activeProtocol);
+                retCode = WinSCard.SCardConnect(context, args[0], SCardShareMode.SCARD_SHARE_SHARED, SCardProtocol.SCARD_PROTOCOL_T0 | SCardProtocol.SCARD_PROTOCOL_T1, out card, out uint activeProtocol);
 
                 if (retCode == SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                 {
