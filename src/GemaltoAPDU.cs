@@ -661,7 +661,7 @@ namespace HSSCardISO7816
                     throw new SCardException("HSSendSelectFileAPDU(2) failed", retCode);
                 }
 
-                if ((apduResults.sw1 != 0x90 && apduResults.sw2 != 0x00) || (apduResults.sw1 != 0x67 && apduResults.sw2 != 0x00))
+                if ((apduResults.sw1 != 0x90 || apduResults.sw2 != 0x00) && (apduResults.sw1 != 0x67 || apduResults.sw2 != 0x00))
                 {
                     throw new SCardException(string.Format("HSSendSelectFileAPDU call returned unexpected results: SW1 0x{0:X2} ", apduResults.sw1) + string.Format("SW2 {0:X2} ", apduResults.sw2), SCardFunctionReturnCodes.SCARD_F_COMM_ERROR);
                 }
@@ -727,7 +727,7 @@ namespace HSSCardISO7816
                     throw new SCardException("SendAPDU(1) failed", retCode);
                 }
 
-                if ((apduResults.sw1 != 0x90 && apduResults.sw2 != 0x00) || (apduResults.sw1 != 0x67 && apduResults.sw2 != 0x00))
+                if ((apduResults.sw1 != 0x90 || apduResults.sw2 != 0x00) && (apduResults.sw1 != 0x67 || apduResults.sw2 != 0x00))
                 {
                     throw new SCardException(string.Format("HSSendAPDU call returned unexpected results: SW1 0x{0:X2} ", apduResults.sw1) + string.Format("SW2 {0:X2} ", apduResults.sw2), SCardFunctionReturnCodes.SCARD_F_COMM_ERROR);
                 }
@@ -873,7 +873,7 @@ namespace HSSCardISO7816
                     throw new SCardException("SendAPDU(1) failed", retCode);
                 }
 
-                if ((apduResults.sw1 != 0x90 && apduResults.sw2 != 0x00) || (apduResults.sw1 != 0x67 && apduResults.sw2 != 0x00))
+                if ((apduResults.sw1 != 0x90 || apduResults.sw2 != 0x00) && (apduResults.sw1 != 0x67 || apduResults.sw2 != 0x00))
                 {
                     throw new SCardException(string.Format("SendAPDU(1) call returned unexpected results: SW1 0x{0:X2} ", apduResults.sw1) + string.Format("SW2 {0:X2} ", apduResults.sw2), SCardFunctionReturnCodes.SCARD_F_COMM_ERROR);
                 }
@@ -1020,7 +1020,7 @@ namespace HSSCardISO7816
                     throw new SCardException("SendAPDU(1) failed", retCode);
                 }
 
-                if ((apduResults.sw1 != 0x90 && apduResults.sw2 != 0x00) || (apduResults.sw1 != 0x67 && apduResults.sw2 != 0x00))
+                if ((apduResults.sw1 != 0x90 || apduResults.sw2 != 0x00) && (apduResults.sw1 != 0x67 || apduResults.sw2 != 0x00))
                 {
                     throw new SCardException(string.Format("SendAPDU(1) call returned unexpected results: SW1 0x{0:X2} ", apduResults.sw1) + string.Format("SW2 {0:X2} ", apduResults.sw2), SCardFunctionReturnCodes.SCARD_F_COMM_ERROR);
                 }
