@@ -324,7 +324,7 @@ namespace HSSCardISO7816
             uint respBufLen = 0;
             // The last byte is Le. It starts at 0 so the card answers with its real length, and it
             // is overwritten at index 4 when the card asks for a retry.
-            byte[] reqBuffer = new[] { (byte)0x80, (byte)0xCA, (byte)0x9F, (byte)0x7F, (byte)0x00 };
+            byte[] reqBuffer = [ 0x80, 0xCA, 0x9F, 0x7F, 0x00 ];
 
             try
             {
@@ -497,7 +497,7 @@ namespace HSSCardISO7816
                 {
                     // first of all, switch to the GEMSAFE application within the smart card
 
-                    retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, (byte)0x00, (byte)0x04, (byte)0x00, (ushort)Lc, selFileReqData, (ushort)0x00, ref apduResults, ref reqBufLen);
+                    retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, 0x00, 0x04, 0x00, Lc, selFileReqData, 0x00, ref apduResults, ref reqBufLen);
                     if (retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException("SendSelectFileAPDU failed", retCode);
@@ -518,7 +518,7 @@ namespace HSSCardISO7816
                 // SCARD_E_UNEXPECTED. Only VerifyUserPin rejects such PINs up front.
                 Array.Copy(Encoding.ASCII.GetBytes(pin), reqBuf, pin.Length);
 
-                retCode = ISO7816.SendVerifyAPDU(hndl, pioSendPci, (byte)0x00, P1, P2, (ushort)reqBuf.Length, reqBuf, (ushort)0x00, ref apduResults, ref reqBufLen);
+                retCode = ISO7816.SendVerifyAPDU(hndl, pioSendPci, 0x00, P1, P2, (ushort)reqBuf.Length, reqBuf, 0x00, ref apduResults, ref reqBufLen);
                 if (retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                 {
                     throw new SCardException("SendVerifyAPDU failed", retCode);
@@ -638,7 +638,7 @@ namespace HSSCardISO7816
 
                 // first, select the file used to store the PIN information
 
-                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, (byte)0x00, (byte)0x02, (byte)0x00, (ushort)0x08, authDataReqBuf, (ushort)0x00, ref apduResults, ref respBufLen);
+                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, 0x00, 0x02, 0x00, 0x08, authDataReqBuf, 0x00, ref apduResults, ref respBufLen);
                 if (retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                 {
                     throw new SCardException("HSSendSelectFileAPDU(1) failed", retCode);
@@ -647,7 +647,7 @@ namespace HSSCardISO7816
                 // next, select the PIN file. This shouldn't fail. If it's already selected, the secondary
                 // instruction will generate a failure result (usually SCARD_E_SHARING_VIOLATION)
 
-                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, (byte)0x00, (byte)0x08, (byte)0x0c, (ushort)selFile3ReqData.Length, selFile3ReqData, (ushort)0x00, ref apduResults, ref respBufLen);
+                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, 0x00, 0x08, 0x0c, (ushort)selFile3ReqData.Length, selFile3ReqData, 0x00, ref apduResults, ref respBufLen);
 
                 // SW 0x6700 (wrong length) is tolerated on this select. The card may report it
                 // although the file ends up selected.
@@ -670,7 +670,7 @@ namespace HSSCardISO7816
                 // shouldn't need any authenticated APDUs for this instruction as the READ access control setting
                 // should be set to NEVER when the smart card is initialised.
 
-                retCode = ISO7816.SendReadBinaryAPDUToMemory(hndl, pioSendPci, (byte)0x00, (byte)0x00, (byte)0x00, (ushort)238, out fileContents, out fileSize);
+                retCode = ISO7816.SendReadBinaryAPDUToMemory(hndl, pioSendPci, 0x00, 0x00, 0x00, 238, out fileContents, out fileSize);
 
                 if (retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                 {
@@ -693,7 +693,7 @@ namespace HSSCardISO7816
 
                 // next, re-select the PIN file
 
-                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, (byte)0x00, (byte)0x02, (byte)0x00, (ushort)0x08, authDataReqBuf, (ushort)0x00, ref apduResults, ref respBufLen);
+                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, 0x00, 0x02, 0x00, 0x08, authDataReqBuf, 0x00, ref apduResults, ref respBufLen);
 
                 if ((retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS)  && (apduResults.sw1 == 0x67) && (apduResults.sw2 == 0x00))
                 {
@@ -716,7 +716,7 @@ namespace HSSCardISO7816
 
                 // now send the change pin APDU
 
-                retCode = ISO7816.SendAPDU(hndl, pioSendPci, (byte)0x00, (byte)0x24, (byte)0x00, (byte)0x01, (ushort)pinDataReqBuf.Length, pinDataReqBuf, (ushort)0x00, ref apduResults, ref respBufLen);
+                retCode = ISO7816.SendAPDU(hndl, pioSendPci, 0x00, 0x24, 0x00, 0x01, (ushort)pinDataReqBuf.Length, pinDataReqBuf, 0x00, ref apduResults, ref respBufLen);
                 if ((retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS) && (apduResults.sw1 == 0x67) && (apduResults.sw2 == 0x00))
                 {
                     retCode = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
@@ -734,7 +734,7 @@ namespace HSSCardISO7816
 
                 // re-select the auth data file
 
-                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, (byte)0x00, (byte)0x02, (byte)0x00, (ushort)authDataReqBuf.Length, authDataReqBuf, (ushort)0x00, ref apduResults, ref respBufLen);
+                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, 0x00, 0x02, 0x00, (ushort)authDataReqBuf.Length, authDataReqBuf, 0x00, ref apduResults, ref respBufLen);
 
                 if ((retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS) && (apduResults.sw1 == 0x67) && (apduResults.sw2 == 0x00))
                 {
@@ -760,7 +760,7 @@ namespace HSSCardISO7816
 
                     // re-select the Auth Data File to verify that it is accessible now
 
-                    retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, (byte)0x00, (byte)0x02, (byte)0x00, (ushort)0x08, authDataReqBuf, (ushort)0x00, ref apduResults, ref respBufLen);
+                    retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, 0x00, 0x02, 0x00, 0x08, authDataReqBuf, 0x00, ref apduResults, ref respBufLen);
 
                     if ((retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS) && (apduResults.sw1 == 0x67) && (apduResults.sw2 == 0x00))
                     {
@@ -845,7 +845,7 @@ namespace HSSCardISO7816
 
                 // first, select the auth data file
 
-                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, (byte)0x00, (byte)0x02, (byte)0x00, (ushort)0x08, authDataBuf, (ushort)0x00, ref apduResults, ref respBufLen);
+                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, 0x00, 0x02, 0x00, 0x08, authDataBuf, 0x00, ref apduResults, ref respBufLen);
 
                 if (retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                 {
@@ -861,7 +861,7 @@ namespace HSSCardISO7816
 
                 // now send the change pin APDU
 
-                retCode = ISO7816.SendAPDU(hndl, pioSendPci, (byte)0x00, (byte)0x24, (byte)0x00, (byte)0x02, (ushort)pinDataBuf.Length, pinDataBuf, (ushort)0x00, ref apduResults, ref respBufLen);
+                retCode = ISO7816.SendAPDU(hndl, pioSendPci, 0x00, 0x24, 0x00, 0x02, (ushort)pinDataBuf.Length, pinDataBuf, 0x00, ref apduResults, ref respBufLen);
 
                 if ((retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS) && (apduResults.sw1 == 0x67) && (apduResults.sw2 == 0x00))
                 {
@@ -881,7 +881,7 @@ namespace HSSCardISO7816
                 // now, re-select the user pin file because the authentication data command causes
                 // the user pin to become locked permanently
 
-                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, (byte)0x00, (byte)0x02, (byte)0x00, (ushort)authDataBuf.Length, authDataBuf, (ushort)0x00, ref apduResults, ref respBufLen);
+                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, 0x00, 0x02, 0x00, (ushort)authDataBuf.Length, authDataBuf, 0x00, ref apduResults, ref respBufLen);
 
                 if ((retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS) && (apduResults.sw1 == 0x67) && (apduResults.sw2 == 0x00))
                 {
@@ -908,7 +908,7 @@ namespace HSSCardISO7816
 
                 // now re-select the auth data file
 
-                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, (byte)0x00, (byte)0x02, (byte)0x00, (ushort)0x08, authDataBuf, (ushort)0x00, ref apduResults, ref respBufLen);
+                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, 0x00, 0x02, 0x00, 0x08, authDataBuf, 0x00, ref apduResults, ref respBufLen);
 
                 if ((retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS) && (apduResults.sw1 == 0x67) && (apduResults.sw2 == 0x00))
                 {
@@ -992,7 +992,7 @@ namespace HSSCardISO7816
 
                 // select the authentication data file
 
-                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, (byte)0x00, (byte)0x02, (byte)0x00, (ushort)0x08, authDataBuf, (ushort)0x00, ref apduResults, ref respBufLen);
+                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, 0x00, 0x02, 0x00, 0x08, authDataBuf, 0x00, ref apduResults, ref respBufLen);
 
                 if (retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                 {
@@ -1008,7 +1008,7 @@ namespace HSSCardISO7816
 
                 // send the APDU instruction
 
-                retCode = ISO7816.SendAPDU(hndl, pioSendPci, (byte)0x00, (byte)0x2c, (byte)0x00, (byte)0x01, (ushort)pinDataBuf.Length, pinDataBuf, (ushort)0x00, ref apduResults, ref respBufLen);
+                retCode = ISO7816.SendAPDU(hndl, pioSendPci, 0x00, 0x2c, 0x00, 0x01, (ushort)pinDataBuf.Length, pinDataBuf, 0x00, ref apduResults, ref respBufLen);
 
                 if ((retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS) && (apduResults.sw1 == 0x67) && (apduResults.sw2 == 0x00))
                 {
@@ -1031,7 +1031,7 @@ namespace HSSCardISO7816
                 // the smart cards don't seem to have a way to validate the new administrator pin,
                 // even though the pin has been changed
 
-                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, (byte)0x00, (byte)0x02, (byte)0x00, (ushort)authDataBuf.Length, authDataBuf, (ushort)0x00, ref apduResults, ref respBufLen);
+                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, 0x00, 0x02, 0x00, (ushort)authDataBuf.Length, authDataBuf, 0x00, ref apduResults, ref respBufLen);
 
                 if ((retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS) && (apduResults.sw1 == 0x67) && (apduResults.sw2 == 0x00))
                 {
@@ -1054,7 +1054,7 @@ namespace HSSCardISO7816
 
                 // select the authentication data file again, this time verifying the smart card allows access
 
-                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, (byte)0x00, (byte)0x02, (byte)0x00, (ushort)0x08, authDataBuf, (ushort)0x00, ref apduResults, ref respBufLen);
+                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, 0x00, 0x02, 0x00, 0x08, authDataBuf, 0x00, ref apduResults, ref respBufLen);
 
                 if ((retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS) && (apduResults.sw1 == 0x67) && (apduResults.sw2 == 0x00))
                 {
