@@ -84,7 +84,6 @@ namespace HSSCardISO7816
         public override SCardFunctionReturnCodes VerifyAdminPin(nint hndl, SCARD_IO_REQUEST pioSendPci, string adminPin, ref int retries)
         {
             SCardFunctionReturnCodes retCode = 0;
-            HSAPDUCONT apduResults = new();
 
             // Pre-set before validation, so the retries == 0 test below can never trigger here.
             // The value is replaced by GEMSAFEVerifyPin once it runs.
@@ -151,7 +150,6 @@ namespace HSSCardISO7816
         public override SCardFunctionReturnCodes ChangeUserPin(nint hndl, SCARD_IO_REQUEST pioSendPci, string currentPin, string newPin)
         {
             SCardFunctionReturnCodes retCode = 0;
-            HSAPDUCONT apduResults = new();
 
             try
             {
