@@ -21,7 +21,7 @@ namespace HSSCardISO7816
         /// </summary>
         public override SCardFunctionReturnCodes VerifyUserPin(nint hndl, SCARD_IO_REQUEST pioSendPci, string pinNumber, ref int retries)
         {
-            SCardFunctionReturnCodes retCode = 0;
+            SCardFunctionReturnCodes retCode = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
 
             try
             {
@@ -83,7 +83,7 @@ namespace HSSCardISO7816
         /// </summary>
         public override SCardFunctionReturnCodes VerifyAdminPin(nint hndl, SCARD_IO_REQUEST pioSendPci, string adminPin, ref int retries)
         {
-            SCardFunctionReturnCodes retCode = 0;
+            SCardFunctionReturnCodes retCode = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
 
             // Pre-set before validation, so the retries == 0 test below can never trigger here.
             // The value is replaced by GEMSAFEVerifyPin once it runs.
@@ -149,7 +149,7 @@ namespace HSSCardISO7816
         /// </summary>
         public override SCardFunctionReturnCodes ChangeUserPin(nint hndl, SCARD_IO_REQUEST pioSendPci, string currentPin, string newPin)
         {
-            SCardFunctionReturnCodes retCode = 0;
+            SCardFunctionReturnCodes retCode = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
 
             try
             {
