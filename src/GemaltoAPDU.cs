@@ -130,10 +130,10 @@ namespace HSSCardISO7816
                 // end the transaction is only logged, and it does not change the returned code.
                 if (hndl != IntPtr.Zero)
                 {
-                    var tmp = WinSCard.SCardEndTransaction(hndl, SCardDisposition.SCARD_LEAVE_CARD);
-                    if (tmp != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
+                    var endRetCode = WinSCard.SCardEndTransaction(hndl, SCardDisposition.SCARD_LEAVE_CARD);
+                    if (endRetCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
-                        LogManager.GetCurrentClassLogger()?.Error(new SCardException("SCardEndTransaction failed", tmp).Message);
+                        LogManager.GetCurrentClassLogger()?.Error(new SCardException("SCardEndTransaction failed", endRetCode).Message);
                     }
                 }
             }
@@ -465,7 +465,7 @@ namespace HSSCardISO7816
                 byte P1 = 0x00;
                 byte P2 = 0x01;
                 byte Lc = (byte)selFileReqData.Length;
-                uint reqBufLen = 0;
+                uint respBufLen = 0;
 
                 // Flags above 0x0F are rejected. USER is tested before ADMIN, so when both are set
                 // P2 selects the user PIN (0x01).
@@ -495,7 +495,7 @@ namespace HSSCardISO7816
                 {
                     // first of all, switch to the GEMSAFE application within the smart card
 
-                    retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, 0x00, 0x04, 0x00, Lc, selFileReqData, 0x00, ref apduResults, ref reqBufLen);
+                    retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, 0x00, 0x04, 0x00, Lc, selFileReqData, 0x00, ref apduResults, ref respBufLen);
                     if (retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                     {
                         throw new SCardException("SendSelectFileAPDU failed", retCode);
@@ -516,7 +516,7 @@ namespace HSSCardISO7816
                 // SCARD_E_UNEXPECTED. Only VerifyUserPin rejects such PINs up front.
                 Array.Copy(Encoding.ASCII.GetBytes(pin), reqBuf, pin.Length);
 
-                retCode = ISO7816.SendVerifyAPDU(hndl, pioSendPci, 0x00, P1, P2, (ushort)reqBuf.Length, reqBuf, 0x00, ref apduResults, ref reqBufLen);
+                retCode = ISO7816.SendVerifyAPDU(hndl, pioSendPci, 0x00, P1, P2, (ushort)reqBuf.Length, reqBuf, 0x00, ref apduResults, ref respBufLen);
                 if (retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                 {
                     throw new SCardException("SendVerifyAPDU failed", retCode);
