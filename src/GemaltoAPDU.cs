@@ -737,7 +737,7 @@ namespace HSSCardISO7816
                 if ((retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS) && (apduResults.sw1 == 0x67) && (apduResults.sw2 == 0x00))
                 {
                     retCode = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
-                    LogManager.GetCurrentClassLogger()?.Warn("Encountered SW1 0x67 SW2 0x00. Ignoring as pin may have changed"); ;
+                    LogManager.GetCurrentClassLogger()?.Warn("Encountered SW1 0x67 SW2 0x00. Ignoring as pin may have changed");
                 }
                 else if (retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
                 {
@@ -763,7 +763,7 @@ namespace HSSCardISO7816
                     if ((retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS) && (apduResults.sw1 == 0x67) && (apduResults.sw2 == 0x00))
                     {
                         retCode = SCardFunctionReturnCodes.SCARD_S_SUCCESS;
-                        LogManager.GetCurrentClassLogger()?.Warn("Encountered SW1 0x67 SW2 0x00. Ignoring as pin may have changed"); ;
+                        LogManager.GetCurrentClassLogger()?.Warn("Encountered SW1 0x67 SW2 0x00. Ignoring as pin may have changed");
                         break;
                     }
                     else if (retCode != SCardFunctionReturnCodes.SCARD_S_SUCCESS)
