@@ -623,7 +623,7 @@ namespace HSSCardISO7816
                 byte[] fileContents = null;
                 uint fileSize = 0;
                 byte[] authDataReqBuf = new byte[0x10];
-                byte[] selFile3ReqData = [ 0x16, 0x00, 0x00, 0x02 ];
+                byte[] selPinFileReqData = [ 0x16, 0x00, 0x00, 0x02 ];
                 byte[] pinDataReqBuf = new byte[0x10];
                 uint respBufLen = 0;
 
@@ -645,7 +645,7 @@ namespace HSSCardISO7816
                 // next, select the PIN file. This shouldn't fail. If it's already selected, the secondary
                 // instruction will generate a failure result (usually SCARD_E_SHARING_VIOLATION)
 
-                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, 0x00, 0x08, 0x0c, (ushort)selFile3ReqData.Length, selFile3ReqData, 0x00, ref apduResults, ref respBufLen);
+                retCode = ISO7816.SendSelectFileAPDU(hndl, pioSendPci, 0x00, 0x08, 0x0c, (ushort)selPinFileReqData.Length, selPinFileReqData, 0x00, ref apduResults, ref respBufLen);
 
                 // SW 0x6700 (wrong length) is tolerated on this select. The card may report it
                 // although the file ends up selected.
